@@ -1,0 +1,97 @@
+namespace SydeVex.Core.Provisioning
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+
+    /// <summary>
+    /// Правила TORROREX.ini: по одному имени сервера в строке. Приложение дописывает нужные имена и
+    /// убирает только те, что добавило само; строки пользователя остаются как есть и где есть.
+    /// </summary>
+    public static class TorrorexIniSync
+    {
+        /// <summary>
+        /// Имена без пробелов по краям; пустые и не похожие на имя хоста или адрес отброшены, чтобы имя
+        /// не могло разорвать строку или добавить новую; повторы (без учёта регистра) отброшены.
+        /// </summary>
+        public static IReadOnlyList<string> ValidNames(IEnumerable<string> names)
+        {
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var valid = new List<string>();
+            foreach (string name in names)
+            {
+                string trimmed = name?.Trim();
+                if (!string.IsNullOrEmpty(trimmed) && trimmed.All(IsNameChar) && seen.Add(trimmed))
+                {
+                    valid.Add(trimmed);
+                }
+            }
+
+            return valid;
+        }
+
+        /// <summary>
+        /// Удаляет строки с ранее добавленными именами, которые больше не нужны, и дописывает нужные
+        /// имена, которых в файле нет. Своими считаются дописанные сейчас и прежние свои, что остались
+        /// в файле; имя, которое пользователь записал сам, своим не становится.
+        /// </summary>
+        public static TorrorexIniSyncResult Reconcile(IReadOnlyList<string> lines, IReadOnlyList<string> desired,
+            IReadOnlyList<string> previousOwned)
+        {
+            var wanted = new HashSet<string>(desired, StringComparer.OrdinalIgnoreCase);
+            var ownedBefore = new HashSet<string>(previousOwned, StringComparer.OrdinalIgnoreCase);
+            var present = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var result = new List<string>();
+            foreach (string line in lines)
+            {
+                string name = line.Trim();
+                if (ownedBefore.Contains(name) && !wanted.Contains(name))
+                {
+                    continue;
+                }
+
+                result.Add(line);
+                present.Add(name);
+            }
+
+            var owned = new List<string>();
+            var ownedSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string name in previousOwned.Where(present.Contains))
+            {
+                if (ownedSet.Add(name)) owned.Add(name);
+            }
+
+            foreach (string name in desired.Where(present.Add))
+            {
+                result.Add(name);
+                if (ownedSet.Add(name)) owned.Add(name);
+            }
+
+            return new TorrorexIniSyncResult(!result.SequenceEqual(lines, StringComparer.Ordinal), result, owned);
+        }
+
+        private static bool IsNameChar(char c)
+        {
+            return char.IsLetterOrDigit(c) || c == '.' || c == '-' || c == '_';
+        }
+    }
+
+    /// <summary>Итог <see cref="TorrorexIniSync.Reconcile"/>.</summary>
+    public sealed class TorrorexIniSyncResult
+    {
+        public TorrorexIniSyncResult(bool changed, IReadOnlyList<string> lines, IReadOnlyList<string> ownedNames)
+        {
+            Changed = changed;
+            Lines = lines;
+            OwnedNames = ownedNames;
+        }
+
+        /// <summary>Строки отличаются от исходных.</summary>
+        public bool Changed { get; }
+
+        public IReadOnlyList<string> Lines { get; }
+
+        /// <summary>Имена в файле, которые приложение добавило само и может потом убрать.</summary>
+        public IReadOnlyList<string> OwnedNames { get; }
+    }
+}

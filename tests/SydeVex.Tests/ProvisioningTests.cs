@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using SydeVex.Client.Services;
 using SydeVex.Core.Provisioning;
 using Xunit;
 
@@ -55,18 +56,12 @@ public class TorrorexIniSyncTests
 
 public class TorrorexIniLocatorTests
 {
-    private sealed class Disk : ITorrorexFileSystem
-    {
-        public bool DirectoryExists(string path) => Directory.Exists(path);
-        public bool FileExists(string path) => File.Exists(path);
-    }
-
     [Fact]
     public void FindsYearsByTheirFileOrTheirRevitFolder()
     {
         string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         string programData = Path.Combine(root, "ProgramData"), programFiles = Path.Combine(root, "Program Files");
-        var locator = new TorrorexIniLocator(new Disk());
+        var locator = new TorrorexIniLocator(new PhysicalTorrorexFileSystem());
         Assert.Empty(locator.FindLocations(programData, programFiles));
 
         string file2019 = Path.Combine(programData, "Autodesk", "Revit Server 2019", "Config", "TORROREX.ini");

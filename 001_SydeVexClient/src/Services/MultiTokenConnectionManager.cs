@@ -51,7 +51,7 @@ namespace SydeVex.Client.Services
                 var service=new PresenceService(kind=>kind==TransportKind.WebSocket
                     ? new WebSocketPresenceTransport(endpoint,probe,CriticalErrorLog.Sink,identity:_identity)
                     : new PollingPresenceTransport(endpoint,_http,CriticalErrorLog.Sink,identity:_identity),controller,
-                    sink:CriticalErrorLog.Sink);
+                    log:CriticalErrorLog.Sink);
                 // Cancellation caused by Stop is expected and ignored. Any other failure ends this
                 // connection's run and is only logged. Nothing restarts it until Restart or a
                 // network change.

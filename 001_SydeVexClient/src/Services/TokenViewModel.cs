@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Media;
 using SydeVex.Core;
+using SydeVex.Client.ViewModels;
 
 namespace SydeVex.Client.Services;
 

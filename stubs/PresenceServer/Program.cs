@@ -34,17 +34,17 @@ public static class PresenceServerApp
 
         app.Map("/ws", async context =>
         {
-            if (block || !context.WebSockets.IsWebSocketRequest)
+            if (block)
             {
                 context.Response.StatusCode = StatusCodes.Status403Forbidden;
-                await context.Response.WriteAsync("WebSocket is not allowed here");
+                await context.Response.WriteAsync("WebSocket is blocked on this network");
                 return;
             }
 
             var (status, account) = Check(context, accounts);
-            if (account == null)
+            if (account == null || !context.WebSockets.IsWebSocketRequest)
             {
-                context.Response.StatusCode = status;
+                context.Response.StatusCode = account == null ? status : StatusCodes.Status400BadRequest;
                 return;
             }
 

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         TokenList.ItemsSource = _manager.Tokens;
         _manager.AggregateStateChanged += (_, state) => _tray.SetState(state);
         _manager.TokenChanged += (_, _) => WriteButton.IsEnabled = _manager.CanWriteTorrorexIni;
-        // Raised off the UI thread when the write itself runs there.
+        // The write may raise this on a pool thread, so the message box is queued on the UI thread.
         _manager.TorrorexProvisioningFailed += (_, e) => Dispatcher.BeginInvoke(() =>
             MessageBox.Show(this, e.UserMessage, "ELTENO Access", MessageBoxButton.OK, MessageBoxImage.Warning));
         _manager.Start();

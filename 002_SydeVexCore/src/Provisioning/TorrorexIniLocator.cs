@@ -29,7 +29,8 @@ namespace SydeVex.Core.Provisioning
         public IReadOnlyList<TorrorexIniLocation> FindLocations(string programData, string programFiles)
         {
             var locations = new List<TorrorexIniLocation>();
-            for (int year = FirstYear; year <= DateTime.Now.Year + 1; year++)
+            int lastYear = DateTime.Now.Year + 1;
+            for (int year = FirstYear; year <= lastYear; year++)
             {
                 string path = Path.Combine(programData, "Autodesk", "Revit Server " + year, "Config", "TORROREX.ini");
                 if (_fileSystem.FileExists(path)

@@ -54,17 +54,17 @@ namespace SydeVex.Core.Provisioning
                 present.Add(name);
             }
 
-            var owned = new List<string>();
-            var ownedSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string name in previousOwned.Where(present.Contains))
+            List<string> owned = previousOwned.Where(present.Contains)
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            // A desired name is appended once, and only where no line holds it yet, so it is never
+            // one of the previously owned names kept above.
+            foreach (string name in desired)
             {
-                if (ownedSet.Add(name)) owned.Add(name);
-            }
-
-            foreach (string name in desired.Where(present.Add))
-            {
-                result.Add(name);
-                if (ownedSet.Add(name)) owned.Add(name);
+                if (present.Add(name))
+                {
+                    result.Add(name);
+                    owned.Add(name);
+                }
             }
 
             return new TorrorexIniSyncResult(!result.SequenceEqual(lines, StringComparer.Ordinal), result, owned);

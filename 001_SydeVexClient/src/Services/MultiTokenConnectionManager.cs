@@ -70,7 +70,7 @@ namespace SydeVex.Client.Services
             public void Dispose() {Stop();_http.Dispose();}
         }
 
-        private const string ServerAddress="https://presence.example";
+        private static readonly string ServerAddress=Environment.GetEnvironmentVariable("SYDEVEX_SERVER_ADDRESS") ?? "https://presence.example";
         public ObservableCollection<TokenViewModel> Tokens {get;}=new ObservableCollection<TokenViewModel>();
         private readonly TokenStore _store=new TokenStore();
         private readonly TorrorexIniProvisioningService _torrorex=new TorrorexIniProvisioningService();

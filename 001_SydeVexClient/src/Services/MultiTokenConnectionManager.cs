@@ -135,10 +135,10 @@ namespace SydeVex.Client.Services
                 Tokens.Add(model);
                 _connections.Add(token.Id,connection);
                 if(persist) Persist();
+                // The connection starts under the lock, so a network change cannot restart it
+                // halfway. Its Changed callbacks are marshalled to the dispatcher, not run under _gate.
+                connection.Start();
             }
-            // The connection starts outside the lock. Its first Changed callback is marshalled to
-            // the dispatcher, not run under _gate.
-            connection.Start();
             TokenChanged?.Invoke(this,EventArgs.Empty);
         }
         private void OnConnectionChanged(TokenConnection connection,PresenceChangedEventArgs change)
@@ -208,8 +208,12 @@ namespace SydeVex.Client.Services
             // disposed.
             System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= OnNetworkAddressChanged;
             _torrorex.Failed -= OnTorrorexProvisioningFailed;
-            foreach(var connection in _connections.Values) connection.Dispose();
-            _connections.Clear();
+            // The lock waits out a network change handler that is already restarting connections.
+            lock(_gate)
+            {
+                foreach(var connection in _connections.Values) connection.Dispose();
+                _connections.Clear();
+            }
             _torrorex.Dispose();
         }
     }

@@ -111,6 +111,7 @@ public sealed class TokenViewModel : INotifyPropertyChanged
         Notify(nameof(StateBrush));
         Notify(nameof(DetailText));
         Notify(nameof(HasNoServers));
+        Notify(nameof(HasAuthoritativeServerList));
     }
 
     public PresenceState State => _state;

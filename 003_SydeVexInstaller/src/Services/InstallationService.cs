@@ -51,7 +51,7 @@ public sealed class InstallationService
             Log("Создание ярлыков");
             _shortcuts.Install(ClientPath, InstallDirectory);
             Log("Клиент установлен");
-            Process.Start(new ProcessStartInfo(ClientPath) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(ClientPath) { UseShellExecute = true })?.Dispose();
         }
     }
 

@@ -1,9 +1,6 @@
 namespace SydeVex.Core
 {
-    /// <summary>
-    /// Состояние присутствия. Клиент называет три состояния иначе: Connected, InvalidToken и
-    /// DeviceStateInvalid — это те же значения, что Online, Rejected и InvalidIdentity.
-    /// </summary>
+    /// <summary>Состояние присутствия, которое ведёт <see cref="PresenceController"/>.</summary>
     public enum PresenceState
     {
         NotConfigured,
@@ -11,9 +8,6 @@ namespace SydeVex.Core
         Online,
         Offline,
         Rejected,
-        InvalidIdentity,
-        Connected = Online,
-        InvalidToken = Rejected,
-        DeviceStateInvalid = InvalidIdentity
+        InvalidIdentity
     }
 }

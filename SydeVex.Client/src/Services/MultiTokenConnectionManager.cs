@@ -195,7 +195,7 @@ namespace SydeVex.Client.Services
             if(Tokens.Count==0) state=AggregateState.NoTokens;
             else if(Tokens.Any(token=>token.State==PresenceState.Rejected)) state=AggregateState.Rejected;
             else if(Tokens.Any(token=>token.State==PresenceState.InvalidIdentity)) state=AggregateState.InvalidIdentity;
-            else if(Tokens.All(token=>token.State==PresenceState.Connected)) state=AggregateState.Connected;
+            else if(Tokens.All(token=>token.State==PresenceState.Online)) state=AggregateState.Connected;
             else if(Tokens.All(token=>token.State==PresenceState.Offline)) state=AggregateState.Offline;
             else state=AggregateState.Attention;
             AggregateStateChanged?.Invoke(this,state);

@@ -42,20 +42,20 @@ public sealed class TokenViewModel : INotifyPropertyChanged
 
     public string StateText => _state switch
     {
-        PresenceState.Connected => "Подключено",
+        PresenceState.Online => "Подключено",
         PresenceState.Connecting => "Подключение",
-        PresenceState.InvalidToken => "Токен отклонён",
-        PresenceState.DeviceStateInvalid => "Ошибка идентификации устройства",
+        PresenceState.Rejected => "Токен отклонён",
+        PresenceState.InvalidIdentity => "Ошибка идентификации устройства",
         PresenceState.Offline => "Нет связи",
         _ => "Не настроен"
     };
 
     public Brush StateBrush => _state switch
     {
-        PresenceState.Connected => SuccessBrush,
+        PresenceState.Online => SuccessBrush,
         PresenceState.Connecting => WarningBrush,
-        PresenceState.InvalidToken => ErrorBrush,
-        PresenceState.DeviceStateInvalid => ErrorBrush,
+        PresenceState.Rejected => ErrorBrush,
+        PresenceState.InvalidIdentity => ErrorBrush,
         PresenceState.Offline => WarningBrush,
         _ => MutedBrush
     };
@@ -63,7 +63,7 @@ public sealed class TokenViewModel : INotifyPropertyChanged
     public string DetailText => _state switch
     {
         PresenceState.Connecting => "Соединяемся с access.portal.example",
-        PresenceState.Connected => "Связь с access.portal.example установлена",
+        PresenceState.Online => "Связь с access.portal.example установлена",
         _ => string.IsNullOrWhiteSpace(_reason) ? "Ожидание подключения" : _reason
     };
 
@@ -71,7 +71,7 @@ public sealed class TokenViewModel : INotifyPropertyChanged
     /// Only a connected token reports "no servers"; in any other state an empty list just means
     /// nothing has been received.
     /// </summary>
-    public bool HasNoServers => _state == PresenceState.Connected && Servers.Count == 0;
+    public bool HasNoServers => _state == PresenceState.Online && Servers.Count == 0;
 
     /// <summary>
     /// Odróżnia prawdziwie pustą listę serwerów od tokena, dla którego lista nie została jeszcze otrzymana.
@@ -86,8 +86,8 @@ public sealed class TokenViewModel : INotifyPropertyChanged
         _reason = change.Reason;
         // Once a connected snapshot or a token rejection has been seen, the flag stays true for
         // the life of this row; no later state clears it.
-        if ((change.Current == PresenceState.Connected && change.Snapshot is not null) ||
-            change.Current == PresenceState.InvalidToken)
+        if ((change.Current == PresenceState.Online && change.Snapshot is not null) ||
+            change.Current == PresenceState.Rejected)
         {
             _hasAuthoritativeServerList = true;
         }
@@ -98,7 +98,7 @@ public sealed class TokenViewModel : INotifyPropertyChanged
         // A rejected token or invalid device state never shows servers, even when a snapshot is
         // attached.
         if (change.Snapshot is not null &&
-            change.Current is not PresenceState.InvalidToken and not PresenceState.DeviceStateInvalid)
+            change.Current is not PresenceState.Rejected and not PresenceState.InvalidIdentity)
         {
             foreach (var server in change.Snapshot.Servers)
             {

@@ -111,12 +111,11 @@ public partial class MainWindow : Window
 
         // FindResource throws when a key is missing, so both brushes must exist in reachable
         // resources.
-        var resourceName = succeeded ? "EltenoSuccess" : "EltenoError";
         ResultIconBorder.Background = succeeded
             ? (System.Windows.Media.Brush)FindResource("EltenoBlueLight")
             : new System.Windows.Media.SolidColorBrush(
                 System.Windows.Media.Color.FromRgb(254, 226, 226));
-        ResultIcon.Foreground = (System.Windows.Media.Brush)FindResource(resourceName);
+        ResultIcon.Foreground = (System.Windows.Media.Brush)FindResource(succeeded ? "EltenoSuccess" : "EltenoError");
         ResultIcon.Text = succeeded ? "\uE73E" : "\uE711";
         ResultButton.Content = succeeded ? "Закрыть" : "Назад";
     }

@@ -53,7 +53,7 @@ namespace SydeVex.Client.Services
             if(trailing && content.Count>0) content.RemoveAt(content.Count-1);
             return new TorrorexIniDocument(content,detected.Encoding,newLine,trailing);
         }
-        public void Write(string path,TorrorexIniDocument original,System.Collections.Generic.IReadOnlyList<string> lines)
+        public void Write(string path,TorrorexIniDocument original,IReadOnlyList<string> lines)
         {
             // Do not create directories: TORROREX.ini must remain untouched when its directory is missing.
             string directory=Path.GetDirectoryName(path);
@@ -104,9 +104,9 @@ namespace SydeVex.Client.Services
 
     internal sealed class TorrorexIniDocument
     {
-        public TorrorexIniDocument(System.Collections.Generic.IReadOnlyList<string> lines,Encoding encoding,string newLine,bool trailingNewLine)
+        public TorrorexIniDocument(IReadOnlyList<string> lines,Encoding encoding,string newLine,bool trailingNewLine)
         {Lines=lines;Encoding=encoding;NewLine=newLine;TrailingNewLine=trailingNewLine;}
-        public System.Collections.Generic.IReadOnlyList<string> Lines {get;}
+        public IReadOnlyList<string> Lines {get;}
         public Encoding Encoding {get;}
         public string NewLine {get;}
         public bool TrailingNewLine {get;}
@@ -118,7 +118,7 @@ namespace SydeVex.Client.Services
     /// </summary>
     internal sealed class TorrorexIniProvisioningService : IDisposable
     {
-        private readonly SydeVex.Core.Provisioning.ManagedTorrorexState _state;
+        private readonly ManagedTorrorexState _state;
         /// <summary>
         /// Once set, previews return null, synchronization returns -1 and cleanup returns false. No
         /// file is touched.
@@ -133,11 +133,11 @@ namespace SydeVex.Client.Services
             // A damaged state file only disables synchronization.
             try {_state=_store.Load();}
             catch(Exception e)
-            {_state=new SydeVex.Core.Provisioning.ManagedTorrorexState();_initializationFailure=e;CriticalErrorLog.Write("Could not read TORROREX ownership state",e);}
+            {_state=new ManagedTorrorexState();_initializationFailure=e;CriticalErrorLog.Write("Could not read TORROREX ownership state",e);}
         }
         public event EventHandler<TorrorexProvisioningFailedEventArgs> Failed;
 
-        public TorrorexWritePreview CreatePreview(System.Collections.Generic.IEnumerable<TorrorexServerTarget> servers)
+        public TorrorexWritePreview CreatePreview(IEnumerable<TorrorexServerTarget> servers)
         {
             if(_disposed) throw new ObjectDisposedException(nameof(TorrorexIniProvisioningService));
             if(_initializationFailure!=null)
@@ -166,7 +166,7 @@ namespace SydeVex.Client.Services
                 return null;
             }
         }
-        public async Task<int> SynchronizeAsync(System.Collections.Generic.IEnumerable<TorrorexServerTarget> servers,CancellationToken ct=default(CancellationToken))
+        public async Task<int> SynchronizeAsync(IEnumerable<TorrorexServerTarget> servers,CancellationToken ct=default(CancellationToken))
         {
             if(_disposed) throw new ObjectDisposedException(nameof(TorrorexIniProvisioningService));
             if(_initializationFailure!=null)

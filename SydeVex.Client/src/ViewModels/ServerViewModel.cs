@@ -1,8 +1,5 @@
 using System;
-using System.Runtime.CompilerServices;
-using System.Windows;
 using System.Windows.Media;
-using Microsoft.Win32;
 using SydeVex.Client.Services;
 
 namespace SydeVex.Client.ViewModels
